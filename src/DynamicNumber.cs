@@ -413,7 +413,7 @@ public partial class DynamicNumber
                 return LongValue.NandBits(left, right);
             }
 
-            return ArithmeticOps.NorIntValues(left, right);
+            return ArithmeticOps.NandBits(left, right);
         }
 
         public override nuint AsUIntPtr()
@@ -448,7 +448,7 @@ public partial class DynamicNumber
         {
             if (IntPtr.Size == 4)
             {
-                return ArithmeticOps.Remainder(left, right);
+                return ArithmeticOps.BitwiseAnd(left, right);
             }
 
             return LongValue.BitwiseAnd(left, right);
