@@ -80,7 +80,7 @@ public partial class DynamicNumber
         }
 
         [Fact]
-        public void ArithmeticOpsRoutinesMatchTheLongValueOnes()
+        public void ArithmeticOpsRoutinesComputeAtThirtyTwoBits()
         {
             ValueNode left = new ArithmeticOps(-22);
             ValueNode right = new ArithmeticOps(3);
