@@ -350,7 +350,14 @@ public partial class DynamicNumber
 
         public override void SetValue(object value)
         {
-            // The counterpart of GetValue: copies the value into unmanaged memory at the address.
+            // The counterpart of GetValue: copies the value into unmanaged memory at the address,
+            // a char as the two bytes that GetValue reads.
+            if (value is char character)
+            {
+                Marshal.WriteInt16(address, character);
+                return;
+            }
+
             Marshal.StructureToPtr(value, address, false);
         }
     }

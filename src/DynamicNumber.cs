@@ -514,8 +514,9 @@ public partial class DynamicNumber
 
         public override object GetValue()
         {
-            // Structures are copied out of unmanaged memory with the layout rules of targetType.
-            if (targetType.IsValueType)
+            // Structures, and value types the switch below has no case for, are copied out of
+            // unmanaged memory with the layout rules of targetType.
+            if (targetType.IsValueType && !(targetType.IsPrimitive && Type.GetTypeCode(targetType) is >= TypeCode.Char and <= TypeCode.Double))
             {
                 return Marshal.PtrToStructure(address, targetType);
             }

@@ -106,6 +106,10 @@ public partial class DynamicNumber
             {
                 Marshal.WriteInt32(memory, 42);
                 Assert.Equal(42, new TypedPointer(typeof(int), memory).GetValue());
+                TypedPointer character = new TypedPointer(typeof(char), memory);
+                character.SetValue('\u20AC');
+                Assert.Equal(0x20AC, Marshal.ReadInt16(memory));
+                Assert.Equal('\u20AC', character.GetValue());
                 Marshal.WriteInt32(memory, BitConverter.SingleToInt32Bits(1.5f));
                 Assert.Equal(1.5f, new TypedPointer(typeof(float), memory).ToSingle());
 
