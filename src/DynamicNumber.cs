@@ -39,10 +39,10 @@ public partial class DynamicNumber
             return instructions;
         }
 
-        public void AddEntry(byte b, int pos, int h)
+        public void AddEntry(byte code, int position, int height)
         {
             // Appends in call order with no duplicate check.
-            instructions.Add(new Entry(b, pos, h));
+            instructions.Add(new Entry(code, position, height));
         }
 
         public int GetIndex()
