@@ -15,15 +15,15 @@ public partial class DynamicNumber
 
         ValueNode left = new Converter(first);
         ValueNode right = new Converter(second);
-        Console.WriteLine("AddPointers: " + Converter.AddPointers(left, right).GetValue());
-        Console.WriteLine("SubtractPointers: " + Converter.SubtractPointers(left, right).GetValue());
+        Console.WriteLine("LessThanPointers: " + Converter.LessThanPointers(left, right).GetValue());
         Console.WriteLine("MultiplyPointers: " + Converter.MultiplyPointers(left, right).GetValue());
-        Console.WriteLine("XorPointers: " + Converter.XorPointers(left, right).GetValue());
-        Console.WriteLine("ShiftPointers: " + Converter.ShiftPointers(left, right).GetValue());
-        Console.WriteLine("OrPointers: " + Converter.OrPointers(left, right).GetValue());
+        Console.WriteLine("ShiftRightPointers: " + Converter.ShiftRightPointers(left, right).GetValue());
+        Console.WriteLine("AddPointers: " + Converter.AddPointers(left, right).GetValue());
+        Console.WriteLine("ShiftLeftPointers: " + Converter.ShiftLeftPointers(left, right).GetValue());
+        Console.WriteLine("NandPointers: " + Converter.NandPointers(left, right).GetValue());
         Console.WriteLine("AndPointers: " + Converter.AndPointers(left, right).GetValue());
-        Console.WriteLine("NegatePointer: " + Converter.NegatePointer(left).GetValue());
-        Console.WriteLine("ModuloPointers: " + Converter.ModuloPointers(left, right).GetValue());
+        Console.WriteLine("ToUnsignedPointer: " + Converter.ToUnsignedPointer(left).GetValue());
+        Console.WriteLine("NorPointers: " + Converter.NorPointers(left, right).GetValue());
         Console.WriteLine("DividePointers: " + Converter.DividePointers(left, right).GetValue());
         Console.WriteLine("UIntPtrValue.Wrap(first): " + UIntPtrValue.Wrap(left).GetValue());
 

@@ -303,7 +303,7 @@ public partial class DynamicNumber
             return inner.ToSByte();
         }
 
-        public static ValueNode AddPointers(ValueNode left, ValueNode right)
+        public static ValueNode LessThanPointers(ValueNode left, ValueNode right)
         {
             // Each static helper below picks the ArithmeticOps routine when pointers are 4 bytes
             // wide and the LongValue routine otherwise, so results match the process bitness.
@@ -320,7 +320,7 @@ public partial class DynamicNumber
             return inner.ToUInt32();
         }
 
-        public static ValueNode SubtractPointers(ValueNode left, ValueNode right)
+        public static ValueNode MultiplyPointers(ValueNode left, ValueNode right)
         {
             if (IntPtr.Size != 4)
             {
@@ -335,7 +335,7 @@ public partial class DynamicNumber
             return inner.ToByte();
         }
 
-        public static ValueNode MultiplyPointers(ValueNode left, ValueNode right)
+        public static ValueNode ShiftRightPointers(ValueNode left, ValueNode right)
         {
             if (IntPtr.Size == 4)
             {
@@ -355,7 +355,7 @@ public partial class DynamicNumber
             return new LongValue(value.ToInt64());
         }
 
-        public static ValueNode XorPointers(ValueNode left, ValueNode right)
+        public static ValueNode AddPointers(ValueNode left, ValueNode right)
         {
             if (IntPtr.Size == 4)
             {
@@ -380,7 +380,7 @@ public partial class DynamicNumber
             return inner.ToSingle();
         }
 
-        public static ValueNode ShiftPointers(ValueNode left, ValueNode right)
+        public static ValueNode ShiftLeftPointers(ValueNode left, ValueNode right)
         {
             if (IntPtr.Size == 4)
             {
@@ -406,7 +406,7 @@ public partial class DynamicNumber
             return inner.ToUInt16();
         }
 
-        public static ValueNode OrPointers(ValueNode left, ValueNode right)
+        public static ValueNode NandPointers(ValueNode left, ValueNode right)
         {
             if (IntPtr.Size != 4)
             {
@@ -454,7 +454,7 @@ public partial class DynamicNumber
             return LongValue.BitwiseAnd(left, right);
         }
 
-        public static ValueNode NegatePointer(ValueNode value)
+        public static ValueNode ToUnsignedPointer(ValueNode value)
         {
             if (IntPtr.Size == 4)
             {
@@ -469,7 +469,7 @@ public partial class DynamicNumber
             return address;
         }
 
-        public static ValueNode ModuloPointers(ValueNode left, ValueNode right)
+        public static ValueNode NorPointers(ValueNode left, ValueNode right)
         {
             if (IntPtr.Size == 4)
             {

@@ -63,16 +63,16 @@ public partial class DynamicNumber
         {
             ValueNode left = new Converter(22);
             ValueNode right = new Converter(3);
-            Assert.Equal(0, Converter.AddPointers(left, right).ToInt64());
-            Assert.Equal(1, Converter.AddPointers(right, left).ToInt64());
-            Assert.Equal(66, Converter.SubtractPointers(left, right).ToInt64());
-            Assert.Equal(2, Converter.MultiplyPointers(left, right).ToInt64());
-            Assert.Equal(25, Converter.XorPointers(left, right).ToInt64());
-            Assert.Equal(176, Converter.ShiftPointers(left, right).ToInt64());
-            Assert.Equal(-3, Converter.OrPointers(left, right).ToInt64());
+            Assert.Equal(0, Converter.LessThanPointers(left, right).ToInt64());
+            Assert.Equal(1, Converter.LessThanPointers(right, left).ToInt64());
+            Assert.Equal(66, Converter.MultiplyPointers(left, right).ToInt64());
+            Assert.Equal(2, Converter.ShiftRightPointers(left, right).ToInt64());
+            Assert.Equal(25, Converter.AddPointers(left, right).ToInt64());
+            Assert.Equal(176, Converter.ShiftLeftPointers(left, right).ToInt64());
+            Assert.Equal(-3, Converter.NandPointers(left, right).ToInt64());
             Assert.Equal(2, Converter.AndPointers(left, right).ToInt64());
-            Assert.Equal(22, Converter.NegatePointer(left).ToInt64());
-            Assert.Equal(-24, Converter.ModuloPointers(left, right).ToInt64());
+            Assert.Equal(22, Converter.ToUnsignedPointer(left).ToInt64());
+            Assert.Equal(-24, Converter.NorPointers(left, right).ToInt64());
             Assert.Equal(7, Converter.DividePointers(left, right).ToInt64());
             Assert.Throws<DivideByZeroException>(() => Converter.DividePointers(left, new Converter(0)));
             Assert.True(left.ToBoolean());
