@@ -253,7 +253,7 @@ public partial class DynamicNumber
             return new LongValue(left.ToInt64() >> right.ToInt32());
         }
 
-        public static ValueNode NorBits(ValueNode left, ValueNode right)
+        public static ValueNode BitwiseNor(ValueNode left, ValueNode right)
         {
             return new LongValue(~(left.ToInt64() | right.ToInt64()));
         }
@@ -268,7 +268,7 @@ public partial class DynamicNumber
             return new LongValue(left.ToInt64() & right.ToInt64());
         }
 
-        public static ValueNode Compare(ValueNode left, ValueNode right)
+        public static ValueNode LessThan(ValueNode left, ValueNode right)
         {
             // Answers as ArithmeticOps.LessThan does, so both widths give the same 1 or 0.
             return new ArithmeticOps(left.ToInt64() < right.ToInt64() ? 1 : 0);

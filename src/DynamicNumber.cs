@@ -309,7 +309,7 @@ public partial class DynamicNumber
             // wide and the LongValue routine otherwise, so results match the process bitness.
             if (IntPtr.Size != 4)
             {
-                return LongValue.Compare(left, right);
+                return LongValue.LessThan(left, right);
             }
 
             return ArithmeticOps.LessThan(left, right);
@@ -476,7 +476,7 @@ public partial class DynamicNumber
                 return ArithmeticOps.BitwiseNor(left, right);
             }
 
-            return LongValue.NorBits(left, right);
+            return LongValue.BitwiseNor(left, right);
         }
 
         public override double ToDouble()
