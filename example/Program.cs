@@ -11,7 +11,7 @@ public partial class DynamicNumber
         Console.WriteLine("BoolValue(first != 0) holder: " + new BoolValue(first != 0).ToHolder().GetValue());
         Console.WriteLine("UIntValue(first) holder: " + new UIntValue((uint)first).ToHolder().GetValue());
         ValueNode normalized = UIntValue.Normalize(new LongValue(first));
-        Console.WriteLine("Normalize(first): " + normalized.GetValue() + ", flags " + normalized.GetIndex());
+        Console.WriteLine("Normalize(first): " + normalized.GetValue() + ", flags " + normalized.GetFlags());
 
         ValueNode left = new Converter(first);
         ValueNode right = new Converter(second);

@@ -18,12 +18,12 @@ public partial class DynamicNumber
 
         public abstract int ToInt32();
 
-        public int GetIndex()
+        public int GetFlags()
         {
             return flags;
         }
 
-        public void SetIntField(int value)
+        public void SetFlags(int value)
         {
             flags = value;
         }

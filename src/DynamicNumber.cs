@@ -245,16 +245,16 @@ public partial class DynamicNumber
             // Callers that want uint behaviour must pass a value whose ToUInt64 holds the full
             // magnitude.
             ulong raw = value.ToUInt64();
-            // If either bit in mask 24 of GetIndex is set, the limit becomes uint.MaxValue instead
+            // If either bit in mask 24 of the flags is set, the limit becomes uint.MaxValue instead
             // of int.MaxValue.
-            bool unsignedKind = (value.GetIndex() & 24) != 0;
+            bool unsignedKind = (value.GetFlags() & 24) != 0;
             ulong limit = unsignedKind ? uint.MaxValue : (ulong)int.MaxValue;
             // For example, raw 0x1_0000_0000 exceeds either limit, so overflow is 32 and the
             // stored int keeps only the low 32 bits, which is 0. Raw 0x8000_0000 sets overflow
             // only when neither bit of mask 24 is set.
             int overflow = raw > limit ? 32 : 0;
             ValueNode result = new ArithmeticOps((int)raw);
-            result.SetIntField(overflow);
+            result.SetFlags(overflow);
             return result;
         }
 

@@ -35,12 +35,12 @@ public partial class DynamicNumber
 
             ValueNode wide = UIntValue.Normalize(new LongValue(0x1_0000_0000));
             Assert.Equal(0, wide.ToInt32());
-            Assert.Equal(32, wide.GetIndex());
+            Assert.Equal(32, wide.GetFlags());
 
             UIntValue highBit = new UIntValue(0x8000_0000);
-            Assert.Equal(32, UIntValue.Normalize(highBit).GetIndex());
-            highBit.SetIntField(8);
-            Assert.Equal(0, UIntValue.Normalize(highBit).GetIndex());
+            Assert.Equal(32, UIntValue.Normalize(highBit).GetFlags());
+            highBit.SetFlags(8);
+            Assert.Equal(0, UIntValue.Normalize(highBit).GetFlags());
         }
 
         [Fact]
