@@ -545,9 +545,9 @@ public partial class DynamicNumber
                     // The 4 raw bytes are read as an int and reinterpreted as a float, keeping the
                     // bit pattern instead of converting the numeric value. Double uses the same
                     // pattern with 8 bytes.
-                    return BitConverter.ToSingle(BitConverter.GetBytes(Marshal.ReadInt32(address)), 0);
+                    return BitConverter.Int32BitsToSingle(Marshal.ReadInt32(address));
                 case TypeCode.Double:
-                    return BitConverter.ToDouble(BitConverter.GetBytes(Marshal.ReadInt64(address)), 0);
+                    return BitConverter.Int64BitsToDouble(Marshal.ReadInt64(address));
                 default:
                     // Types other than these primitives cannot be read through this pointer.
                     throw new ArgumentException();
@@ -557,7 +557,7 @@ public partial class DynamicNumber
         public override float ToSingle()
         {
             // Reads memory at the address every call, so results follow later writes there.
-            return BitConverter.ToSingle(BitConverter.GetBytes(Marshal.ReadInt32(address)), 0);
+            return BitConverter.Int32BitsToSingle(Marshal.ReadInt32(address));
         }
 
         public override int ToInt32()
